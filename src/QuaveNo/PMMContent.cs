@@ -6,7 +6,6 @@ using Android.Runtime;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using MISADEXShared;
 
 namespace QuaveNo
 {
