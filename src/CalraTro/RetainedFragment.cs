@@ -529,12 +529,12 @@ namespace CalraTro
 				try
 				{
 					int enabled = 0;
-					// A new row goes right after the selected one. If the selection is the last or
-					// second to last row, it is appended at the end.
+					// A new row goes right after the selected one. If the selection is the last
+					// row, it is appended at the end.
 					if (setPointModelItems.Count > 0 && selectedSetPoint != null)
 					{
 						int index = setPointModelItems.IndexOf(selectedSetPoint) + 1;
-						if (index < setPointModelItems.Count - 1)
+						if (index < setPointModelItems.Count)
 						{
 							setPointModelItems.Insert(index, new SetPointModel(measurement) { IsEnabled = enabled });
 						}
