@@ -1,4 +1,4 @@
-// Stand-in meter: a PRIMES-style laser power meter on the far end of the stand-in Bluetooth radio.
+// Stand-in meter: a laser power meter on the far end of the stand-in Bluetooth radio.
 // It speaks the wire protocol on its own and uses no app types.
 using System;
 using System.Collections.Generic;
