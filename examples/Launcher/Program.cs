@@ -89,7 +89,10 @@ namespace Launcher
                     Tabs().GetTabAt(int.Parse(words[1])).Select();
                     break;
                 case "tap":
-                    Tap(Find(words[1], words.Length > 2 && !(Find(words[1], 0) is ListView) ? int.Parse(words[2]) : 0), words.Length > 2 ? int.Parse(words[2]) : 0);
+                    int n = words.Length > 2 ? int.Parse(words[2]) : 0;
+                    View tapped = Find(words[1], 0);
+                    // For a list, N is its row; else the N-th view with that id.
+                    Tap(tapped is ListView ? tapped : Find(words[1], n), n);
                     break;
                 case "type":
                     var field = (TextView)Find(words[1], 0);

@@ -55,8 +55,6 @@ namespace Android.App
             get { return Host.Focus != null && Host.Focus.Context == this ? Host.Focus : null; }
         }
 
-        public bool IsFinishing { get; private set; }
-
         public void SetContentView(int layoutResID)
         {
             m_content = LayoutInflater.Inflate(layoutResID, null, false);
@@ -137,7 +135,6 @@ namespace Android.App
 
         private void TearDown(bool finishing)
         {
-            IsFinishing = finishing;
             DispatchState(2, finishing);
             State = 2;
             OnPause();

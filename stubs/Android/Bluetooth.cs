@@ -61,14 +61,6 @@ namespace Android.Bluetooth
         {
             return StandIn.Radio.CancelDiscovery();
         }
-
-        /// <summary>
-        /// A device object for an address; its name is known when a peer with that address is.
-        /// </summary>
-        public BluetoothDevice GetRemoteDevice(string address)
-        {
-            return StandIn.Radio.DeviceFor(address);
-        }
     }
 
     /// <summary>
@@ -136,17 +128,6 @@ namespace Android.Bluetooth
         public System.IO.Stream InputStream { get; private set; }
 
         public System.IO.Stream OutputStream { get; private set; }
-
-        public bool IsConnected
-        {
-            get
-            {
-                lock (m_lock)
-                {
-                    return !m_closed && m_link != null && m_link.IsOpen;
-                }
-            }
-        }
 
         /// <summary>
         /// Opens the link; throws Java.IO.IOException when the peer is off, away or refuses.
@@ -241,12 +222,6 @@ namespace Android.Bluetooth
                 return m_socket.Link.AppAvailable();
             }
 
-            public override int Read()
-            {
-                byte[] one = new byte[1];
-                return Read(one, 0, 1) == 1 ? one[0] : -1;
-            }
-
             public override int Read(byte[] buffer, int offset, int count)
             {
                 return m_socket.Link.AppRead(buffer, offset, count);
@@ -268,11 +243,6 @@ namespace Android.Bluetooth
             public SocketOutputStream(BluetoothSocket socket)
             {
                 m_socket = socket;
-            }
-
-            public override void Write(int oneByte)
-            {
-                Write(new byte[] { (byte)oneByte }, 0, 1);
             }
 
             public override void Write(byte[] buffer, int offset, int count)
@@ -312,27 +282,9 @@ namespace Java.IO
         }
 
         /// <summary>
-        /// One byte, or -1 at the end of the stream.
-        /// </summary>
-        public abstract int Read();
-
-        /// <summary>
         /// Blocks until at least one byte is there; -1 at the end of the stream.
         /// </summary>
-        public virtual int Read(byte[] buffer, int offset, int count)
-        {
-            if (count == 0)
-            {
-                return 0;
-            }
-            int first = Read();
-            if (first < 0)
-            {
-                return -1;
-            }
-            buffer[offset] = (byte)first;
-            return 1;
-        }
+        public abstract int Read(byte[] buffer, int offset, int count);
 
         public virtual void Close()
         {
@@ -341,15 +293,7 @@ namespace Java.IO
 
     public abstract class OutputStream : Java.Lang.Object
     {
-        public abstract void Write(int oneByte);
-
-        public virtual void Write(byte[] buffer, int offset, int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                Write(buffer[offset + i]);
-            }
-        }
+        public abstract void Write(byte[] buffer, int offset, int count);
 
         public virtual void Flush()
         {
@@ -709,7 +653,6 @@ namespace StandIn
 
     /// <summary>
     /// The host-side radio: the adapter state, the peers in reach and the open links.
-    /// Broadcasts go out through Host.SendBroadcast in the order they were made.
     /// </summary>
     public static class Radio
     {
@@ -718,8 +661,6 @@ namespace StandIn
         private static readonly object s_lock = new object();
         private static readonly List<IRadioPeer> s_peers = new List<IRadioPeer>();
         private static readonly List<RadioLink> s_links = new List<RadioLink>();
-        private static readonly Queue<Intent> s_outbox = new Queue<Intent>();
-        private static bool s_flushing;
         private static bool s_enabled;
         private static bool s_discovering;
         private static int s_discoveryRun;
@@ -740,10 +681,6 @@ namespace StandIn
                 s_peers.Clear();
                 links = new List<RadioLink>(s_links);
                 s_links.Clear();
-                lock (s_outbox)
-                {
-                    s_outbox.Clear();
-                }
             }
             foreach (RadioLink link in links)
             {
@@ -765,10 +702,9 @@ namespace StandIn
                 s_peers.Add(peer);
                 if (s_discovering && peer.InRange)
                 {
-                    Post(Found(peer));
+                    Host.SendBroadcast(Found(peer));
                 }
             }
-            Flush();
         }
 
         /// <summary>
@@ -788,7 +724,7 @@ namespace StandIn
                 {
                     if (s_discovering)
                     {
-                        Post(Found(peer));
+                        Host.SendBroadcast(Found(peer));
                     }
                 }
                 else
@@ -796,7 +732,6 @@ namespace StandIn
                     drop.AddRange(s_links.FindAll(l => l.Peer == peer));
                 }
             }
-            Flush();
             foreach (RadioLink link in drop)
             {
                 link.Drop(true);
@@ -850,18 +785,17 @@ namespace StandIn
                 }
                 s_discovering = true;
                 int run = ++s_discoveryRun;
-                Post(new Intent(Android.Bluetooth.BluetoothAdapter.ActionDiscoveryStarted));
+                Host.SendBroadcast(new Intent(Android.Bluetooth.BluetoothAdapter.ActionDiscoveryStarted));
                 foreach (IRadioPeer peer in s_peers)
                 {
                     if (peer.InRange)
                     {
-                        Post(Found(peer));
+                        Host.SendBroadcast(Found(peer));
                     }
                 }
                 StopTimer();
                 s_discoveryTimer = new Timer(state => FinishDiscovery((int)state), run, DiscoveryMilliseconds, Timeout.Infinite);
             }
-            Flush();
             return true;
         }
 
@@ -878,7 +812,6 @@ namespace StandIn
                     EndDiscovery();
                 }
             }
-            Flush();
             return true;
         }
 
@@ -908,18 +841,6 @@ namespace StandIn
         }
 
         /// <summary>
-        /// A device object for an address, named after the peer that has it.
-        /// </summary>
-        internal static Android.Bluetooth.BluetoothDevice DeviceFor(string address)
-        {
-            lock (s_lock)
-            {
-                IRadioPeer peer = FindPeer(address);
-                return new Android.Bluetooth.BluetoothDevice(peer != null ? peer.Name : null, address);
-            }
-        }
-
-        /// <summary>
         /// Forgets a dropped link and broadcasts ActionAclDisconnected for its peer.
         /// </summary>
         internal static void LinkDropped(RadioLink link, bool broadcast)
@@ -932,9 +853,8 @@ namespace StandIn
                 }
                 Intent intent = new Intent(Android.Bluetooth.BluetoothDevice.ActionAclDisconnected);
                 intent.PutExtra(Android.Bluetooth.BluetoothDevice.ExtraDevice, new Android.Bluetooth.BluetoothDevice(link.Peer.Name, link.Peer.Address));
-                Post(intent);
+                Host.SendBroadcast(intent);
             }
-            Flush();
         }
 
         private static void FinishDiscovery(int run)
@@ -947,7 +867,6 @@ namespace StandIn
                 }
                 EndDiscovery();
             }
-            Flush();
         }
 
         // Callers hold s_lock.
@@ -956,7 +875,7 @@ namespace StandIn
             s_discovering = false;
             s_discoveryRun++;
             StopTimer();
-            Post(new Intent(Android.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
+            Host.SendBroadcast(new Intent(Android.Bluetooth.BluetoothAdapter.ActionDiscoveryFinished));
         }
 
         private static void StopTimer()
@@ -978,55 +897,6 @@ namespace StandIn
             Intent intent = new Intent(Android.Bluetooth.BluetoothDevice.ActionFound);
             intent.PutExtra(Android.Bluetooth.BluetoothDevice.ExtraDevice, new Android.Bluetooth.BluetoothDevice(peer.Name, peer.Address));
             return intent;
-        }
-
-        // Queues a broadcast; callers hold s_lock, so the queue keeps their order.
-        private static void Post(Intent intent)
-        {
-            lock (s_outbox)
-            {
-                s_outbox.Enqueue(intent);
-            }
-        }
-
-        /// <summary>
-        /// Hands queued broadcasts to the host outside s_lock, one thread at a time, in order.
-        /// </summary>
-        private static void Flush()
-        {
-            lock (s_outbox)
-            {
-                if (s_flushing)
-                {
-                    return;
-                }
-                s_flushing = true;
-            }
-            try
-            {
-                while (true)
-                {
-                    Intent intent;
-                    lock (s_outbox)
-                    {
-                        if (s_outbox.Count == 0)
-                        {
-                            s_flushing = false;
-                            return;
-                        }
-                        intent = s_outbox.Dequeue();
-                    }
-                    Host.SendBroadcast(intent);
-                }
-            }
-            catch
-            {
-                lock (s_outbox)
-                {
-                    s_flushing = false;
-                }
-                throw;
-            }
         }
     }
 }

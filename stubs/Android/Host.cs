@@ -77,7 +77,6 @@ namespace StandIn
             Configuration.Orientation = landscape ? Orientation.Landscape : Orientation.Portrait;
             DisplayMetrics.Density = 2;
             DisplayMetrics.WidthPixels = 2 * (landscape ? longSide : shortSide);
-            DisplayMetrics.HeightPixels = 2 * (landscape ? shortSide : longSide);
         }
 
         /// <summary>Starts the activity marked MainLauncher in the given assembly on a phone or a tablet.</summary>

@@ -184,7 +184,6 @@ namespace Android.Util
     {
         public float Density { get; set; }
         public int WidthPixels { get; set; }
-        public int HeightPixels { get; set; }
     }
 }
 

@@ -172,8 +172,6 @@ namespace Android.Views
 
         public int PaddingBottom { get { return 0; } }
 
-        public bool IsFocused { get { return Host.Focus == this; } }
-
         /// <summary>True when a handler or listener waits for this view's clicks.</summary>
         public bool HasClickHandler { get { return Click != null || m_clickListener != null; } }
 

@@ -557,8 +557,6 @@ namespace Android.Support.Design.Widget
 
         public int TabCount { get { return m_tabs.Count; } }
 
-        public int SelectedTabPosition { get { return m_selected == null ? -1 : m_selected.Position; } }
-
         public Tab GetTabAt(int index)
         {
             return index >= 0 && index < m_tabs.Count ? m_tabs[index] : null;

@@ -156,20 +156,6 @@ namespace StandIn
         }
 
         /// <summary>
-        /// A copy of the history ring.
-        /// </summary>
-        public byte[] History
-        {
-            get
-            {
-                lock (m_lock)
-                {
-                    return (byte[])m_history.Clone();
-                }
-            }
-        }
-
-        /// <summary>
         /// Takes a new link and serves it on its own thread; refused while another one is open.
         /// </summary>
         public bool Accept(RadioLink link)
