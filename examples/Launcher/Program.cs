@@ -1,6 +1,6 @@
-// The start: launches the app in the stand-in Android host with Bluetooth off and one stand-in
-// meter in range, runs the main looper, reads one command a line from standard input and prints
-// the screen after each.
+// The start: launches the app in the stand-in Android host with Bluetooth off and in range the
+// stand-in meter, a second meter and a device that is no meter, runs the main looper, reads one
+// command a line from standard input and prints the screen after each.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +28,8 @@ namespace Launcher
         {
             s_meter = new PowerMeter();
             Radio.Add(s_meter);
+            Radio.Add(new PowerMeter(name: "PRIMES-Spare", address: "00:1A:7D:DA:71:14"));
+            Radio.Add(new PowerMeter(name: "Headset", address: "00:1A:7D:DA:71:15"));
             Host.Launch(typeof(CalraTro.MainActivity).Assembly, args.Contains("--tablet"));
 
             var handler = new Handler();
