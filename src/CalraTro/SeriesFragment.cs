@@ -67,12 +67,12 @@ namespace CalraTro
 
 			if (v.Id == Resource.Id.addSetPointButton)
 			{
-				// Adds an empty set point; adding sends no fragment update, so the list is
-				// refreshed here.
+				// Adds an empty set point; every page follows through OnSetPointChange, as for a
+				// tick on the included box.
 				var measurement = new PMMMeasurement();
 				measurement.Values = new double[DataTypeMapping.NumberOfParameter];
 				GetMainActivity().AddSetPoint(measurement);
-				RefreshList();
+				GetMainActivity().OnSetPointChange(null);
 			}
 			else if (v.Id == Resource.Id.removeSetPointButton)
 			{

@@ -226,7 +226,7 @@ namespace CalraTro.Tests
 
             Find<Button>("addSetPointButton").PerformClick();
             var rows = Find<ListView>("setPointListView");
-            Assert.Equal(2, rows.ChildCount);
+            Until(() => rows.ChildCount == 2);
             rows.GetChildAt(0).PerformClick();
             Finished("power=200 energy=100 ontime=400 pulses=1");
             Until(() => Activity.GetSetPoints()[0].Power == 200);
@@ -259,6 +259,7 @@ namespace CalraTro.Tests
             var rows = Find<ListView>("setPointListView");
             Find<Button>("addSetPointButton").PerformClick();
             Find<Button>("addSetPointButton").PerformClick();
+            Until(() => rows.ChildCount == 2);
             Assert.Equal("2", ((TextView)rows.GetChildAt(1).FindViewById(Host.ResourceId("id/setpointindex_column"))).Text);
 
             rows.GetChildAt(0).PerformClick();
@@ -296,6 +297,18 @@ namespace CalraTro.Tests
             Assert.Equal("200", ((TextView)points.GetChildAt(0).FindViewById(Host.ResourceId("id/yColumn"))).Text);
             var series = (OxyPlot.Series.LineSeries)Find<OxyPlot.Xamarin.Android.PlotView>("plotView").Model.Series[0];
             Assert.Equal(new[] { new OxyPlot.DataPoint(2, 200) }, series.Points);
+
+            // Once the readings' queued updates have run, a row added before the included one
+            // moves its point on.
+            bool drained = false;
+            new Android.OS.Handler().Post(() => drained = true);
+            Until(() => drained);
+            Tab(1);
+            Find<ListView>("setPointListView").GetChildAt(0).PerformClick();
+            Find<Button>("addSetPointButton").PerformClick();
+            Tab(2);
+            Until(() => ((TextView)points.GetChildAt(0).FindViewById(Host.ResourceId("id/xColumn"))).Text == "3");
+            Assert.Equal(new[] { new OxyPlot.DataPoint(3, 200) }, series.Points);
         }
 
         [Fact]
