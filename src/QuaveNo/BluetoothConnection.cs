@@ -50,8 +50,8 @@ namespace QuaveNo
         }
 
         /// <summary>
-        /// Stops discovery, then opens the socket; on failure the update function gets null as a
-        /// lost link and false is returned.
+        /// Stops discovery, then opens the socket; on failure the device is forgotten, the update
+        /// function gets null as a lost link and false is returned.
         /// </summary>
         protected override bool StartConnection()
         {
@@ -69,6 +69,14 @@ namespace QuaveNo
             catch (Exception)
             {
                 Close();
+
+                // Forgets the device as CloseConnection(false) does for a dropped link, without
+                // the Join, since this runs on the connection thread; the address is kept.
+                if (m_selectedDevice != null)
+                {
+                    m_selectedDevice.ConnectionStatus = DataTypeMapping.ConnectionStatus_ConnectionError;
+                    m_selectedDevice = null;
+                }
 
                 lock (lockObject)
                 {

@@ -164,6 +164,9 @@ namespace CalraTro.Tests
             list.PerformItemClick(list.GetChildAt(0), 0, 0);
             Host.Press(Dialog(String("themeEntityChooseDialogConnect")), AlertDialog.ButtonPositive);
             Until(() => Host.Dialogs.Count == 0 && BluetoothAdapter.DefaultAdapter.IsDiscovering);
+
+            m_meter.ComeBack();
+            Until(() => Activity.GetConnection().GetConnectedDevice() != null && Activity.GetConnection().IsInitialized);
         }
 
         [Fact]
