@@ -123,21 +123,7 @@ namespace Launcher
                     Host.Press(dialog, words[1] == "yes" ? AlertDialog.ButtonPositive : AlertDialog.ButtonNegative);
                     break;
                 case "reading":
-                    var values = new Dictionary<string, double>();
-                    string status = "idle";
-                    foreach (string pair in words.Skip(1))
-                    {
-                        string[] kv = pair.Split('=');
-                        if (kv[0] == "status")
-                        {
-                            status = kv[1];
-                        }
-                        else
-                        {
-                            values[kv[0]] = double.Parse(kv[1], CultureInfo.InvariantCulture);
-                        }
-                    }
-                    s_meter.SendReading(status, values);
+                    s_meter.SendReading(rest);
                     break;
                 case "meter":
                     if (words[1] == "away")

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
 using Android.Content.PM;
-using Android.Content.Res;
 using Android.OS;
 using Android.Support.V4.App;
 using Android.Views;
@@ -33,8 +32,6 @@ namespace Android.App
         /// <summary>0 not created, 1 created, 2 started, 3 resumed, -1 destroyed.</summary>
         internal int State { get; private set; }
 
-        internal View ContentView { get { return m_content; } }
-
         internal List<Fragment> TakeRetained()
         {
             List<Fragment> retained = m_retained ?? new List<Fragment>();
@@ -48,7 +45,7 @@ namespace Android.App
 
         public LayoutInflater LayoutInflater { get { return new LayoutInflater(this); } }
 
-        public MenuInflater MenuInflater { get { return new MenuInflater(this); } }
+        public MenuInflater MenuInflater { get { return new MenuInflater(); } }
 
         public View CurrentFocus
         {
@@ -63,11 +60,6 @@ namespace Android.App
         public View FindViewById(int id)
         {
             return m_content?.FindViewById(id);
-        }
-
-        public T FindViewById<T>(int id) where T : View
-        {
-            return FindViewById(id) as T;
         }
 
         protected virtual void OnCreate(Bundle savedInstanceState)
@@ -87,10 +79,6 @@ namespace Android.App
         }
 
         protected virtual void OnStop()
-        {
-        }
-
-        protected virtual void OnDestroy()
         {
         }
 
@@ -129,13 +117,11 @@ namespace Android.App
             DispatchState(2, false);
             State = 3;
             OnResume();
-            DispatchState(3, false);
             OnCreateOptionsMenu(new Menu());
         }
 
         private void TearDown(bool finishing)
         {
-            DispatchState(2, finishing);
             State = 2;
             OnPause();
             DispatchState(1, finishing);
@@ -143,7 +129,6 @@ namespace Android.App
             OnStop();
             DispatchState(-1, finishing);
             State = -1;
-            OnDestroy();
             Host.HideDialogs(this);
             if (Host.Focus != null && Host.Focus.Context == this)
             {
@@ -190,11 +175,6 @@ namespace Android.App
             Title = Context.GetString(titleId);
         }
 
-        public void SetTitle(string title)
-        {
-            Title = title;
-        }
-
         public void Show()
         {
             IsShowing = true;
@@ -226,8 +206,6 @@ namespace Android.App
 
         public View View { get; internal set; }
 
-        public bool Cancelable { get; internal set; } = true;
-
         /// <summary>The buttons' texts, positive first.</summary>
         public IEnumerable<string> ButtonTexts { get { return m_buttons.Reverse().Select(b => b.Value.text); } }
 
@@ -251,7 +229,7 @@ namespace Android.App
             (string text, EventHandler<DialogClickEventArgs> handler) button;
             if (m_buttons.TryGetValue(which, out button))
             {
-                button.handler?.Invoke(this, new DialogClickEventArgs(which));
+                button.handler?.Invoke(this, new DialogClickEventArgs());
             }
             if (IsShowing)
             {
@@ -270,7 +248,7 @@ namespace Android.App
 
             public Builder SetTitle(string title)
             {
-                m_dialog.SetTitle(title);
+                m_dialog.Title = title;
                 return this;
             }
 
@@ -287,7 +265,6 @@ namespace Android.App
 
             public Builder SetCancelable(bool cancelable)
             {
-                m_dialog.Cancelable = cancelable;
                 return this;
             }
 
@@ -299,12 +276,7 @@ namespace Android.App
 
             public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler)
             {
-                return SetPositiveButton(m_dialog.Context.GetString(textId), handler);
-            }
-
-            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
-            {
-                m_dialog.m_buttons[ButtonPositive] = (text, handler);
+                m_dialog.m_buttons[ButtonPositive] = (m_dialog.Context.GetString(textId), handler);
                 return this;
             }
 
@@ -401,7 +373,7 @@ namespace Android.Support.V4.App
             MoveTo(fragment, m_activity.State, false);
         }
 
-        /// <summary>Brings a fragment to a state: 1 created (with its view in its container), 2 started, 3 resumed, -1 gone.</summary>
+        /// <summary>Brings a fragment to a state: 1 created (with its view in its container), 2 started, -1 gone.</summary>
         internal void MoveTo(Fragment fragment, int state, bool finishing)
         {
             if (state >= 1 && fragment.State < 1)
@@ -425,16 +397,6 @@ namespace Android.Support.V4.App
             {
                 fragment.State = 2;
                 fragment.OnStart();
-            }
-            if (state >= 3 && fragment.State < 3)
-            {
-                fragment.State = 3;
-                fragment.OnResume();
-            }
-            if (state < 3 && fragment.State == 3)
-            {
-                fragment.State = 2;
-                fragment.OnPause();
             }
             if (state < 2 && fragment.State == 2)
             {
@@ -512,8 +474,6 @@ namespace Android.Support.V4.App
 
         public string Tag { get; internal set; }
 
-        public bool IsAdded { get { return Activity != null; } }
-
         public virtual bool UserVisibleHint { get; set; } = true;
 
         public string GetString(int resId)
@@ -537,14 +497,6 @@ namespace Android.Support.V4.App
         }
 
         public virtual void OnStart()
-        {
-        }
-
-        public virtual void OnResume()
-        {
-        }
-
-        public virtual void OnPause()
         {
         }
 

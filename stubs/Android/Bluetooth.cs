@@ -100,11 +100,6 @@ namespace Android.Bluetooth
         {
             return Address == null ? 0 : Address.ToUpperInvariant().GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return Address;
-        }
     }
 
     /// <summary>
@@ -226,11 +221,6 @@ namespace Android.Bluetooth
             {
                 return m_socket.Link.AppRead(buffer, offset, count);
             }
-
-            public override void Close()
-            {
-                m_socket.Close();
-            }
         }
 
         /// <summary>
@@ -249,11 +239,6 @@ namespace Android.Bluetooth
             {
                 m_socket.Link.AppWrite(buffer, offset, count);
             }
-
-            public override void Close()
-            {
-                m_socket.Close();
-            }
         }
     }
 }
@@ -262,10 +247,6 @@ namespace Java.IO
 {
     public class IOException : System.Exception
     {
-        public IOException()
-        {
-        }
-
         public IOException(string message) : base(message)
         {
         }
@@ -285,23 +266,11 @@ namespace Java.IO
         /// Blocks until at least one byte is there; -1 at the end of the stream.
         /// </summary>
         public abstract int Read(byte[] buffer, int offset, int count);
-
-        public virtual void Close()
-        {
-        }
     }
 
     public abstract class OutputStream : Java.Lang.Object
     {
         public abstract void Write(byte[] buffer, int offset, int count);
-
-        public virtual void Flush()
-        {
-        }
-
-        public virtual void Close()
-        {
-        }
     }
 }
 
@@ -396,15 +365,6 @@ namespace Android.Runtime
         {
             throw new NotSupportedException();
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                BaseInputStream.Close();
-            }
-            base.Dispose(disposing);
-        }
     }
 
     /// <summary>
@@ -442,7 +402,6 @@ namespace Android.Runtime
 
         public override void Flush()
         {
-            BaseOutputStream.Flush();
         }
 
         public override long Seek(long offset, System.IO.SeekOrigin origin)
@@ -453,15 +412,6 @@ namespace Android.Runtime
         public override void SetLength(long value)
         {
             throw new NotSupportedException();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                BaseOutputStream.Close();
-            }
-            base.Dispose(disposing);
         }
     }
 }

@@ -3,7 +3,6 @@
 // Resources folder beside the build output.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Android.OS;
 using Android.Util;
 using StandIn;
@@ -49,8 +48,6 @@ namespace Android.Content.PM
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1,
         Sensor = 4
     }
@@ -60,7 +57,6 @@ namespace Android.Content.Res
 {
     public enum Orientation
     {
-        Undefined = 0,
         Portrait = 1,
         Landscape = 2
     }
@@ -201,7 +197,6 @@ namespace Android.Content
 
     public interface IDialogInterface
     {
-        void Dismiss();
     }
 
     public interface IDialogInterfaceOnDismissListener
@@ -211,11 +206,5 @@ namespace Android.Content
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which)
-        {
-            Which = which;
-        }
-
-        public int Which { get; }
     }
 }

@@ -17,11 +17,6 @@ namespace Android.Graphics
             m_argb = argb;
         }
 
-        public int ToArgb()
-        {
-            return m_argb;
-        }
-
         public override string ToString()
         {
             return "#" + (m_argb & 0xFFFFFF).ToString("X6");
@@ -53,7 +48,6 @@ namespace Android.Graphics
         public sealed class Style : Java.Lang.Object
         {
             public static readonly Style Fill = new Style("fill");
-            public static readonly Style Stroke = new Style("stroke");
             public static readonly Style FillAndStroke = new Style("fill+stroke");
             private readonly string m_name;
 
@@ -123,12 +117,9 @@ namespace Android.Graphics
 
     public class Typeface : Java.Lang.Object
     {
-        private Typeface(string path)
+        private Typeface()
         {
-            Path = path;
         }
-
-        public string Path { get; }
 
         /// <summary>Throws for a missing asset, as Android does.</summary>
         public static Typeface CreateFromAsset(AssetManager mgr, string path)
@@ -138,7 +129,7 @@ namespace Android.Graphics
             {
                 throw new Java.Lang.RuntimeException("Font asset not found " + path);
             }
-            return new Typeface(path);
+            return new Typeface();
         }
     }
 }

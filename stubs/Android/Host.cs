@@ -44,11 +44,6 @@ namespace StandIn
         internal static readonly Configuration Configuration = new Configuration();
         internal static readonly DisplayMetrics DisplayMetrics = new DisplayMetrics();
 
-        static Host()
-        {
-            SetScreen(false, false);
-        }
-
         /// <summary>The running activity.</summary>
         public static Activity Current { get; internal set; }
 
@@ -132,12 +127,6 @@ namespace StandIn
         public static bool Pump(Func<bool> condition, int timeoutMillis = 8000)
         {
             return Looper.MainLooper.RunUntil(condition, timeoutMillis);
-        }
-
-        /// <summary>Runs the main looper on this thread for the given time.</summary>
-        public static void Settle(int millis)
-        {
-            Looper.MainLooper.RunUntil(() => false, millis);
         }
 
         /// <summary>Answers the oldest pending prompt.</summary>

@@ -8,11 +8,6 @@ namespace Java.Lang
     {
         public void Dispose()
         {
-            Dispose(true);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
         }
     }
 
@@ -64,10 +59,6 @@ namespace Java.Lang
 
     public static class Math
     {
-        public static float Min(float a, float b)
-        {
-            return System.Math.Min(a, b);
-        }
     }
 }
 

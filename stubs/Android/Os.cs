@@ -47,13 +47,6 @@ namespace Android.OS
 
         public static Looper MainLooper { get { return s_main; } }
 
-        internal static Thread Thread { get; set; }
-
-        public static Looper MyLooper()
-        {
-            return s_main;
-        }
-
         /// <summary>Runs the main queue on this thread until Quit.</summary>
         public static void Loop()
         {
@@ -86,7 +79,6 @@ namespace Android.OS
         /// <summary>Runs due items on this thread until the condition holds or the time (ms, -1 none) is up.</summary>
         internal bool RunUntil(Func<bool> condition, int timeoutMillis)
         {
-            Thread = System.Threading.Thread.CurrentThread;
             long end = timeoutMillis < 0 ? long.MaxValue : s_clock.ElapsedMilliseconds + timeoutMillis;
             while (true)
             {
@@ -130,13 +122,9 @@ namespace Android.OS
     {
         private readonly Looper m_looper;
 
-        public Handler() : this(Looper.MainLooper)
+        public Handler()
         {
-        }
-
-        public Handler(Looper looper)
-        {
-            m_looper = looper;
+            m_looper = Looper.MainLooper;
         }
 
         public bool Post(Java.Lang.IRunnable runnable)
@@ -177,7 +165,6 @@ namespace Android.Util
 {
     public interface IAttributeSet
     {
-        string GetAttributeValue(string namespaceUri, string name);
     }
 
     public class DisplayMetrics : Java.Lang.Object

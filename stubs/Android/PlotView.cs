@@ -9,10 +9,6 @@ namespace OxyPlot.Xamarin.Android
     /// </summary>
     public class PlotView : global::Android.Views.View
     {
-        public PlotView(Context context) : base(context)
-        {
-        }
-
         public PlotView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }

@@ -18,7 +18,6 @@ namespace Android.Views
     public enum ViewStates
     {
         Visible = 0,
-        Invisible = 4,
         Gone = 8
     }
 
@@ -40,54 +39,35 @@ namespace Android.Views
 
     public enum KeyEventActions
     {
-        Down = 0,
-        Up = 1
+        Down = 0
     }
 
     public class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, Keycode code)
-        {
-            Action = action;
-            KeyCode = code;
-        }
-
         public KeyEventActions Action { get; }
         public Keycode KeyCode { get; }
     }
 
     public class Window : Java.Lang.Object
     {
-        public WindowManagerFlags Flags { get; private set; }
-
         public void AddFlags(WindowManagerFlags flags)
         {
-            Flags |= flags;
         }
     }
 
     public interface IMenu
     {
-        int Size();
     }
 
     internal class Menu : Java.Lang.Object, IMenu
     {
         internal readonly List<string> Titles = new List<string>();
-
-        public int Size()
-        {
-            return Titles.Count;
-        }
     }
 
     public class MenuInflater : Java.Lang.Object
     {
-        private readonly Context m_context;
-
-        internal MenuInflater(Context context)
+        internal MenuInflater()
         {
-            m_context = context;
         }
 
         public void Inflate(int menuRes, IMenu menu)
@@ -164,10 +144,6 @@ namespace Android.Views
 
         public int Height { get; private set; }
 
-        public int MeasuredWidth { get; private set; }
-
-        public int MeasuredHeight { get; private set; }
-
         public int PaddingTop { get { return 0; } }
 
         public int PaddingBottom { get { return 0; } }
@@ -237,13 +213,10 @@ namespace Android.Views
 
         protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
         {
-            SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), MeasureSpec.GetSize(heightMeasureSpec));
         }
 
         protected void SetMeasuredDimension(int measuredWidth, int measuredHeight)
         {
-            MeasuredWidth = measuredWidth;
-            MeasuredHeight = measuredHeight;
         }
 
         public void Draw(Canvas canvas)
@@ -285,20 +258,8 @@ namespace Android.Views
 
         public virtual void AddView(View child)
         {
-            AddView(child, -1);
-        }
-
-        public virtual void AddView(View child, int index)
-        {
             child.Parent = this;
-            if (index < 0 || index > m_children.Count)
-            {
-                m_children.Add(child);
-            }
-            else
-            {
-                m_children.Insert(index, child);
-            }
+            m_children.Add(child);
         }
 
         public void RemoveView(View child)
@@ -443,17 +404,11 @@ namespace Android.Views.InputMethods
 {
     public enum ImeAction
     {
-        None = 1,
-        Go = 2,
-        Search = 3,
-        Send = 4,
-        Next = 5,
         Done = 6
     }
 
     public enum HideSoftInputFlags
     {
-        None = 0
     }
 
     public class InputMethodManager : Java.Lang.Object

@@ -39,16 +39,14 @@ namespace Android.Widget
         /// <summary>The keyboard's action key was pressed in this view.</summary>
         public virtual void OnEditorAction(ImeAction actionCode)
         {
-            EditorAction?.Invoke(this, new EditorActionEventArgs(false, actionCode, null));
+            EditorAction?.Invoke(this, new EditorActionEventArgs(actionCode));
         }
 
         public class EditorActionEventArgs : EventArgs
         {
-            public EditorActionEventArgs(bool handled, ImeAction actionId, KeyEvent e)
+            public EditorActionEventArgs(ImeAction actionId)
             {
-                Handled = handled;
                 ActionId = actionId;
-                Event = e;
             }
 
             public bool Handled { get; set; }
@@ -156,15 +154,7 @@ namespace Android.Widget
 
     public class CheckBox : CompoundButton
     {
-        public CheckBox(Context context) : base(context)
-        {
-        }
-
         public CheckBox(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public CheckBox(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
         {
         }
     }
@@ -186,10 +176,6 @@ namespace Android.Widget
 
     public class ImageView : View
     {
-        public ImageView(Context context) : base(context)
-        {
-        }
-
         public ImageView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
@@ -216,10 +202,6 @@ namespace Android.Widget
 
     public class FrameLayout : ViewGroup
     {
-        public FrameLayout(Context context) : base(context)
-        {
-        }
-
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
@@ -229,7 +211,6 @@ namespace Android.Widget
     {
         int Count { get; }
         Java.Lang.Object GetItem(int position);
-        long GetItemId(int position);
         View GetView(int position, View convertView, ViewGroup parent);
     }
 
@@ -273,12 +254,10 @@ namespace Android.Widget
     /// <summary>Keeps its own copy of the items it is given, as Android's Java list does.</summary>
     public class ArrayAdapter : BaseAdapter
     {
-        private readonly Context m_context;
         private readonly List<Java.Lang.Object> m_items = new List<Java.Lang.Object>();
 
         public ArrayAdapter(Context context, int textViewResourceId, IList objects)
         {
-            m_context = context;
             AddAll(objects);
         }
 
@@ -301,9 +280,7 @@ namespace Android.Widget
 
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
-            TextView view = convertView as TextView ?? new TextView(m_context);
-            view.Text = GetItem(position)?.ToString();
-            return view;
+            return null;
         }
 
         public void Clear()
@@ -333,33 +310,22 @@ namespace Android.Widget
         public interface IOnItemSelectedListener
         {
             void OnItemSelected(AdapterView parent, View view, int position, long id);
-            void OnNothingSelected(AdapterView parent);
         }
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
+            public ItemClickEventArgs(int position)
             {
-                Parent = parent;
-                View = view;
                 Position = position;
-                Id = id;
             }
 
-            public AdapterView Parent { get; }
-            public View View { get; }
             public int Position { get; }
-            public long Id { get; }
         }
     }
 
     public class ListView : AdapterView
     {
         private IListAdapter m_adapter;
-
-        public ListView(Context context) : this(context, null)
-        {
-        }
 
         public ListView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
@@ -404,17 +370,13 @@ namespace Android.Widget
 
         public bool PerformItemClick(View view, int position, long id)
         {
-            ItemClick?.Invoke(this, new ItemClickEventArgs(this, view, position, id));
+            ItemClick?.Invoke(this, new ItemClickEventArgs(position));
             return ItemClick != null;
         }
     }
 
     public class Spinner : AdapterView
     {
-        public Spinner(Context context) : this(context, null)
-        {
-        }
-
         public Spinner(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
@@ -479,8 +441,6 @@ namespace Android.Support.V4.View
 
         public interface IOnPageChangeListener
         {
-            void OnPageScrollStateChanged(int state);
-            void OnPageScrolled(int position, float positionOffset, int positionOffsetPixels);
             void OnPageSelected(int position);
         }
 
@@ -587,7 +547,7 @@ namespace Android.Support.Design.Widget
             m_selected = tab;
             if (old != null)
             {
-                TabUnselected?.Invoke(this, new TabUnselectedEventArgs(old));
+                TabUnselected?.Invoke(this, new TabUnselectedEventArgs());
             }
             TabSelected?.Invoke(this, new TabSelectedEventArgs(tab));
         }
@@ -640,12 +600,6 @@ namespace Android.Support.Design.Widget
 
         public class TabUnselectedEventArgs : EventArgs
         {
-            public TabUnselectedEventArgs(Tab tab)
-            {
-                Tab = tab;
-            }
-
-            public Tab Tab { get; }
         }
 
         public class TabLayoutOnPageChangeListener : Java.Lang.Object, ViewPager.IOnPageChangeListener
@@ -655,14 +609,6 @@ namespace Android.Support.Design.Widget
             public TabLayoutOnPageChangeListener(TabLayout tabLayout)
             {
                 m_tabLayout = tabLayout;
-            }
-
-            public void OnPageScrollStateChanged(int state)
-            {
-            }
-
-            public void OnPageScrolled(int position, float positionOffset, int positionOffsetPixels)
-            {
             }
 
             public void OnPageSelected(int position)

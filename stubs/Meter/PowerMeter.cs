@@ -75,21 +75,16 @@ namespace StandIn
         private readonly object m_writeLock = new object();
         private readonly byte[] m_image = new byte[ImageSize];
         private readonly byte[] m_history = new byte[ImageSize];
-        private readonly int m_recordSize;
+        private readonly int m_recordSize = 32;
         private int m_nextSlot;
         private bool m_inRange = true;
         private bool m_unlocked;
         private RadioLink m_link;
 
-        /// <summary>
-        /// A meter with the given firmware release (4 and up: 32-byte history records, else 16).
-        /// </summary>
-        public PowerMeter(int firmwareRelease = 4, string name = DefaultName, string address = DefaultAddress)
+        public PowerMeter(string name = DefaultName, string address = DefaultAddress)
         {
             Name = name;
             Address = address;
-            FirmwareRelease = firmwareRelease;
-            m_recordSize = firmwareRelease >= 4 ? 32 : 16;
 
             PutU16(m_image, ValidOffset, 0x04B8);
             PutU32(m_image, SerialOffset, DefaultSerialNumber);
@@ -97,7 +92,7 @@ namespace StandIn
             PutU16(m_image, TimePowerOffOffset, 30);
             PutU16(m_image, TimeLightOffOffset, 10);
             PutU16(m_image, ContrastOffset, 40);
-            m_image[FirmwareReleaseOffset] = (byte)firmwareRelease;
+            m_image[FirmwareReleaseOffset] = 4;
             m_image[FirmwareIndexOffset] = DefaultFirmwareIndex;
             m_image[TypeOffset] = DefaultType;
             Encoding.ASCII.GetBytes(DefaultDeviceName, 0, 8, m_image, NameOffset);
@@ -113,8 +108,6 @@ namespace StandIn
         public string Name { get; private set; }
 
         public string Address { get; private set; }
-
-        public int FirmwareRelease { get; private set; }
 
         public bool InRange
         {
@@ -432,7 +425,7 @@ namespace StandIn
         /// <summary>
         /// Writes a finished reading at the next slot and blanks the slot after it (the oldest).
         /// Record, u32 big-endian each: power mW, corrected burst time µs, burst time (on + off)
-        /// µs, energy mJ; from release 4 also on time µs, off time µs, pulses, 0. The app reads
+        /// µs, energy mJ, on time µs, off time µs, pulses, 0. The app reads
         /// power / 1000 as the row's power, power × corrected burst time as its energy, pulses,
         /// and on + off + off / (pulses - 1) (more than one pulse) or the corrected burst time
         /// as its corrected burst time.
@@ -449,12 +442,9 @@ namespace StandIn
             PutU32(record, 4, Milli(corrBurstTime));
             PutU32(record, 8, Milli(onTime + offTime));
             PutU32(record, 12, Milli(Value(v, "energy")));
-            if (m_recordSize == 32)
-            {
-                PutU32(record, 16, Milli(onTime));
-                PutU32(record, 20, Milli(offTime));
-                PutU32(record, 24, (uint)Clamp(pulses, 0, 0xFFFFFFFE));
-            }
+            PutU32(record, 16, Milli(onTime));
+            PutU32(record, 20, Milli(offTime));
+            PutU32(record, 24, (uint)Clamp(pulses, 0, 0xFFFFFFFE));
 
             int slots = m_history.Length / m_recordSize;
             Array.Copy(record, 0, m_history, m_nextSlot * m_recordSize, m_recordSize);
