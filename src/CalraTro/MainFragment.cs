@@ -137,6 +137,8 @@ namespace CalraTro
 			thermometer.SetRange(0, 100);
 			thermometer.SetValue(0);
 
+			// A view made anew replaces the bars of the previous one.
+			capacityLevels.Clear();
             capacityLevels.Add(view.FindViewById(Resource.Id.capLevel1));
 			capacityLevels.Add(view.FindViewById(Resource.Id.capLevel2));
 			capacityLevels.Add(view.FindViewById(Resource.Id.capLevel3));
@@ -320,10 +322,12 @@ namespace CalraTro
 						measurementTextView.Text = GetString(Resource.String.measure_finished);
 
 						// Shows the finished text for 5000 ms, then reverts to the idle text on
-						// this thread's looper.
+						// this thread's looper. The text is read now, as the fragment may be
+						// detached by then.
+						string notFound = GetString(Resource.String.measure_not_found);
 						new Handler().PostDelayed(new Java.Lang.Runnable(() =>
 						{
-							measurementTextView.Text = GetString(Resource.String.measure_not_found);
+							measurementTextView.Text = notFound;
 						}), 5000);
 					}
 					else

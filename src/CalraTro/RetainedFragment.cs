@@ -283,7 +283,10 @@ namespace CalraTro
          */
 		public void ClearFragmentReferences()
 		{
-            fragmentReferenceList.Clear();
+			lock(m_lockObject)
+			{
+				fragmentReferenceList.Clear();
+			}
 		}
 
 		/**
@@ -338,13 +341,14 @@ namespace CalraTro
 			// A finished measurement waits up to 3000 ms for the previous UI update to finish; a
 			// live reading waits 1 ms and is dropped if one is still running.
 			int waitTime = measurementFinished ? 3000 : 1;
-			// WaitOne on a ManualResetEvent does not reset it, so this alone does not block the
-			// next caller.
+			// WaitOne on a ManualResetEvent does not reset it, so it is reset when an update is
+			// posted and the next caller waits for that one.
 			if (m_resetEvent.WaitOne(waitTime))
 			{
 				MainActivity mainActivity = Activity as MainActivity;
 				if (mainActivity != null && mainActivity.GetHandler() != null)
 				{
+					m_resetEvent.Reset();
 					mainActivity.GetHandler().Post(new Java.Lang.Runnable(delegate ()
 				   {
 					   try

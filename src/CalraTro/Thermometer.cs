@@ -186,9 +186,8 @@ namespace CalraTro
             {
                 if (i % 3 == 0)
                 {
-                    // The mMin terms cancel, so distance is the tick value itself, measured from
-                    // mMin as if mMin were zero.
-                    var distance = mMin + loopValueStart - mMin;
+                    // Measured from mMin, as the fill line is.
+                    var distance = loopValueStart - mMin;
                     var ratio = distance / offset;
                     var radius = lineStart + (((lineEnd - lineStart) * ratio));
                     canvas.DrawLine(stageWidthStart, radius, stageWidthStart + 8, radius, mTickPaint);
@@ -200,7 +199,7 @@ namespace CalraTro
                 }
                 else
                 {
-                    var distance = mMin + loopStartVal - mMin;
+                    var distance = loopStartVal - mMin;
                     var ratio = distance / offset;
                     var radius = lineStart + (((lineEnd - lineStart) * ratio));
                     canvas.DrawLine(stageWidthStart, radius, stageWidthStart + 4, radius, mTickPaint);

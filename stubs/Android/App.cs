@@ -476,8 +476,13 @@ namespace Android.Support.V4.App
 
         public virtual bool UserVisibleHint { get; set; } = true;
 
+        /// <summary>Throws when the fragment is not attached, as Android does.</summary>
         public string GetString(int resId)
         {
+            if (Activity == null)
+            {
+                throw new Java.Lang.RuntimeException("Fragment " + GetType().Name + " not attached to a context.");
+            }
             return Host.AppResources.GetString(resId);
         }
 

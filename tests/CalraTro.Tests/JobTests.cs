@@ -210,6 +210,33 @@ namespace CalraTro.Tests
             Until(() => Find<View>("temperatureLayout").Background.ToString() == "drawable/recphased");
             Assert.Equal(ViewStates.Gone, Find<View>("absorberTemperatureMessage").Visibility);
             Until(() => Host.ResourceName(status.ImageResource) == "drawable/greencircle");
+
+            // Readings that come while an update waits on the looper are dropped, not queued.
+            m_meter.SendReading("status=running capacity=3100");
+            m_meter.SendReading("status=running capacity=3200");
+            m_meter.SendReading("status=running capacity=3300");
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Activity.GetDeviceCapacityMaximum() == 3300, 8000));
+            System.Threading.Thread.Sleep(200);
+            bool drained = false;
+            new Android.OS.Handler().Post(() => drained = true);
+            Until(() => drained);
+            Assert.Equal("3100 J", Text("capacityTextView"));
+
+            // The thermometer's scale starts at the range's minimum, as its fill does.
+            var gauge = Find<Thermometer>("gaugeThermometer");
+            gauge.SetRange(20, 100);
+            gauge.SetValue(30);
+            var canvas = new Android.Graphics.Canvas();
+            gauge.Draw(canvas);
+            string fill = canvas.Calls.Single(c => c.StartsWith("line") && c.Contains("#9E9E9E")).Split(' ')[2];
+            string tick = canvas.Calls[canvas.Calls.FindIndex(c => c.StartsWith("text \"30\"")) - 1].Split(' ')[1];
+            Assert.Equal(fill.Split(',')[1], tick.Split(',')[1]);
+
+            // A Main page view made anew shows the capacity bars.
+            var main = (MainFragment)Activity.SupportFragmentManager.FindFragmentByTag("android:switcher:" + Host.ResourceId("id/viewpager") + ":0");
+            View page = main.OnCreateView(Activity.LayoutInflater, null, null);
+            m_meter.SendReading("status=running capacity=3200");
+            Until(() => Enumerable.Range(1, 10).Count(i => page.FindViewById(Host.ResourceId("id/capLevel" + i)).Background?.ToString() == bars[0]) == 8);
         }
 
         [Fact]
@@ -372,6 +399,8 @@ namespace CalraTro.Tests
             Until(() => Activity.GetSetPoints().Count == 1);
             var before = Host.Current;
             BaseConnection connection = Activity.GetConnection();
+            var finishedText = Find<TextView>("measurementTextView");
+            Until(() => finishedText.Text == String("measure_finished"));
 
             Host.Rotate();
             Assert.NotSame(before, Host.Current);
@@ -383,6 +412,8 @@ namespace CalraTro.Tests
 
             m_meter.SendReading("status=running absorber=33 battery=3600 capacity=2500");
             Until(() => Text("temperatureTextView") == "33.000");
+            // The finished text of the page before the rotation still turns back.
+            Until(() => finishedText.Text == String("measure_not_found"));
         }
     }
 }
