@@ -13,7 +13,7 @@ namespace CalraTro
 	{
 		#region Methods
 		
-		public MediumEditText(Context context) : base(context)
+		public MediumEditText(Context context) : this(context, null)
 		{
 		}
 

@@ -13,7 +13,7 @@ namespace CalraTro
 	{
 		#region Methods
 		
-		public MediumTextButton(Context context) : base(context)
+		public MediumTextButton(Context context) : this(context, null)
 		{
 		}
 

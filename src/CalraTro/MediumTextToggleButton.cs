@@ -13,7 +13,7 @@ namespace CalraTro
 	{
 		#region Methods
 		
-		public MediumTextToggleButton(Context context) : base(context)
+		public MediumTextToggleButton(Context context) : this(context, null)
 		{
 		}
 
