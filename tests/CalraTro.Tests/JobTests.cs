@@ -37,6 +37,14 @@ namespace CalraTro.Tests
             Assert.True(Host.Pump(condition, millis));
         }
 
+        /// <summary>Lets the updates already queued on the looper run.</summary>
+        private static void Drain()
+        {
+            bool drained = false;
+            new Android.OS.Handler().Post(() => drained = true);
+            Until(() => drained);
+        }
+
         private static T Find<T>(string id) where T : View
         {
             return (T)Host.Current.FindViewById(Host.ResourceId("id/" + id));
@@ -217,9 +225,7 @@ namespace CalraTro.Tests
             m_meter.SendReading("status=running capacity=3300");
             Assert.True(System.Threading.SpinWait.SpinUntil(() => Activity.GetDeviceCapacityMaximum() == 3300, 8000));
             System.Threading.Thread.Sleep(200);
-            bool drained = false;
-            new Android.OS.Handler().Post(() => drained = true);
-            Until(() => drained);
+            Drain();
             Assert.Equal("3100 J", Text("capacityTextView"));
 
             // The thermometer's scale starts at the range's minimum, as its fill does.
@@ -330,9 +336,7 @@ namespace CalraTro.Tests
 
             // Once the readings' queued updates have run, a row added before the included one
             // moves its point on.
-            bool drained = false;
-            new Android.OS.Handler().Post(() => drained = true);
-            Until(() => drained);
+            Drain();
             Tab(1);
             Find<ListView>("setPointListView").GetChildAt(0).PerformClick();
             Find<Button>("addSetPointButton").PerformClick();
