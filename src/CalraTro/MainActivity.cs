@@ -428,8 +428,8 @@ namespace CalraTro
 
 			lock (alertDialogLock)
 			{
-				// Drops any dialog reference left from the previous visible period.
-				m_alertDialog = null;
+				// Shows again a warning that OnStop hid.
+				m_alertDialog?.Show();
 			}
 		}
 
@@ -444,7 +444,8 @@ namespace CalraTro
 
 			lock (alertDialogLock)
 			{
-				m_alertDialog = null;
+				// Hides the warning while stopped and keeps it, so it can still be closed.
+				m_alertDialog?.Dismiss();
 			}
 
 			mHandler = null;
