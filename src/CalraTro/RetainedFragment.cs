@@ -342,8 +342,9 @@ namespace CalraTro
 			// live reading waits 1 ms and is dropped if one is still running.
 			int waitTime = measurementFinished ? 3000 : 1;
 			// WaitOne on a ManualResetEvent does not reset it, so it is reset when an update is
-			// posted and the next caller waits for that one.
-			if (m_resetEvent.WaitOne(waitTime))
+			// posted and the next caller waits for that one. The UI thread posts without waiting,
+			// as the update it would wait for runs on it.
+			if (Looper.MyLooper() == Looper.MainLooper || m_resetEvent.WaitOne(waitTime))
 			{
 				MainActivity mainActivity = Activity as MainActivity;
 				if (mainActivity != null && mainActivity.GetHandler() != null)

@@ -44,8 +44,15 @@ namespace Android.OS
         private readonly List<(long due, long seq, Action action)> m_queue = new List<(long, long, Action)>();
         private long m_seq;
         private bool m_quit;
+        private Thread m_thread;
 
         public static Looper MainLooper { get { return s_main; } }
+
+        /// <summary>The main looper on the thread that last worked its queue, else null.</summary>
+        public static Looper MyLooper()
+        {
+            return s_main.m_thread == Thread.CurrentThread ? s_main : null;
+        }
 
         /// <summary>Runs the main queue on this thread until Quit.</summary>
         public static void Loop()
@@ -79,6 +86,7 @@ namespace Android.OS
         /// <summary>Runs due items on this thread until the condition holds or the time (ms, -1 none) is up.</summary>
         internal bool RunUntil(Func<bool> condition, int timeoutMillis)
         {
+            m_thread = Thread.CurrentThread;
             long end = timeoutMillis < 0 ? long.MaxValue : s_clock.ElapsedMilliseconds + timeoutMillis;
             while (true)
             {

@@ -225,6 +225,10 @@ namespace CalraTro.Tests
             m_meter.SendReading("status=running capacity=3300");
             Assert.True(System.Threading.SpinWait.SpinUntil(() => Activity.GetDeviceCapacityMaximum() == 3300, 8000));
             System.Threading.Thread.Sleep(200);
+            // A tap meanwhile posts its own update at once, without waiting for the queued one.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Find<Button>("addSetPointButton").PerformClick();
+            Assert.True(watch.ElapsedMilliseconds < 1000);
             Drain();
             Assert.Equal("3100 J", Text("capacityTextView"));
 
