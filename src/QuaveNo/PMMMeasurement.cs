@@ -153,8 +153,8 @@ namespace QuaveNo
 
             double energy = Values[DataTypeMapping.MeasuredEnergyIndex];
             double onTime = Values[DataTypeMapping.OnTimeIndex];
-            // Onset at or below 1 gives a peak power of 0, which avoids dividing by a tiny
-            // on-time.
+            // An on time at or below 1 gives a peak power of 0, which avoids dividing by a tiny
+            // on time.
             if (onTime > 1)
             {
                 Values[DataTypeMapping.PeakPowerIndex] = energy / (onTime / 1000.0);
@@ -183,30 +183,24 @@ namespace QuaveNo
 
                 while (index < frame.DataLength)
                 {
-                    uint energy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                    index = index + 4;
                     uint power = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                     index = index + 4;
-                    uint burstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                    index = index + 4;
                     uint corrBurstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                    index = index + 4;
+                    uint storedBurstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                    index = index + 4;
+                    uint storedEnergy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                     index = index + 4;
 
                     if (hasExtendedHistory)
                     {
-                        uint averageCorrBurstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                        index = index + 4;
-                        uint averageEnergy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                        index = index + 4;
-                        uint averageOnTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                        index = index + 4;
-                        uint numberPulses = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                        index = index + 4;
+                        // The four extended fields are not needed to find blank records.
+                        index = index + 16;
                     }
 
                     // An all-0xFF record marks an unwritten or erased slot; the position after the
                     // last one found becomes the start.
-                    if (energy == 0xFFFFFFFF && power == 0xFFFFFFFF && burstTime == 0xFFFFFFFF && corrBurstTime == 0xFFFFFFFF)
+                    if (power == 0xFFFFFFFF && corrBurstTime == 0xFFFFFFFF && storedBurstTime == 0xFFFFFFFF && storedEnergy == 0xFFFFFFFF)
                     {
                         lastMeasurement = index;
                     }
@@ -226,80 +220,77 @@ namespace QuaveNo
                             break;
                     }
 
-                    double energy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                    index = index + 4;
                     double power = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
-                    index = index + 4;
-                    double burstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                     index = index + 4;
                     double corrBurstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                     index = index + 4;
+                    double storedBurstTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                    index = index + 4;
+                    double storedEnergy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                    index = index + 4;
                    
-                    double averageEnergy = 0;
-                    double averageOnTime = 0;
+                    double offTime = 0;
+                    double onTime = 0;
                     double numberPulses = 0;
                     if (hasExtendedHistory)
                     {
-                        averageOnTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                        onTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                         index = index + 4;
-                        averageEnergy = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                        offTime = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                         index = index + 4;
                         numberPulses = BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
                         index = index + 4;
-                        BitConverter.ToUInt32(ConverterTools.RevertBytes(frame.Data, index, 4), 0);
+                        // The fourth extended field is not used.
                         index = index + 4;
                     }
 
-                    if (energy >= UInt32.MaxValue && power >= UInt32.MaxValue && burstTime >= UInt32.MaxValue && corrBurstTime >= UInt32.MaxValue)
+                    if (power >= UInt32.MaxValue && corrBurstTime >= UInt32.MaxValue && storedBurstTime >= UInt32.MaxValue && storedEnergy >= UInt32.MaxValue)
                     {
-                        // All data is 0xFF an invalid
+                        // All data is 0xFF and invalid
                         break;
                     }
 
-                    energy = energy / 1000.0;
                     power = power / 1000.0;
-                    burstTime = burstTime / 1000.0;
                     corrBurstTime = corrBurstTime / 1000.0;
+                    storedBurstTime = storedBurstTime / 1000.0;
+                    storedEnergy = storedEnergy / 1000.0;
 
 
-                    double averPower = (energy * power) / 1000.0;
-                    averageOnTime = averageOnTime / 1000.0;
-                    averageEnergy = averageEnergy / 1000.0;
+                    double energy = (power * corrBurstTime) / 1000.0;
+                    onTime = onTime / 1000.0;
+                    offTime = offTime / 1000.0;
 
-                    double corrBTime = 0;
-                    double corrPower = 0;
+                    double burstTime = 0;
+                    double averagePower = 0;
                     double corrAveragePower = 0;
                     double peakPower = 0;
 
                     int numberofPulses = (int)numberPulses;
                     if (numberofPulses > 0)
                     {
-                        corrBTime = (averageOnTime + averageEnergy);
-                        corrPower = averPower / (corrBTime / 1000.0);
+                        burstTime = (onTime + offTime);
+                        averagePower = energy / (burstTime / 1000.0);
 
-                        double temp1 = averPower;
-                        double temp2 = averageOnTime;
-
-                        if (temp2 > 1)
+                        if (onTime > 1)
                         {
-                            peakPower = temp1 / (temp2 / 1000.0);
+                            peakPower = energy / (onTime / 1000.0);
                         }
                     }
 
                     if (numberofPulses > 1)
                     {
-                        power = corrBTime + averageEnergy / (numberofPulses - 1);
-                        corrAveragePower = averPower / (power / 1000.0);
+                        corrBurstTime = burstTime + offTime / (numberofPulses - 1);
+                        corrAveragePower = energy / (corrBurstTime / 1000.0);
                     }
 
-                    valuesList.Add(energy); // Energie
-                    valuesList.Add(peakPower); // Peak power
-                    valuesList.Add(averPower); // Power
                     valuesList.Add(power);
+                    valuesList.Add(peakPower);
+                    valuesList.Add(energy);
+                    valuesList.Add(corrBurstTime);
                     valuesList.Add(corrAveragePower);
-                    valuesList.Add(corrPower); // corr power
-                    valuesList.Add(numberPulses);// numberPulses
-                    valuesList.Add(corrBTime);//  corrBurstTime
+                    valuesList.Add(averagePower);
+                    valuesList.Add(numberPulses);
+                    valuesList.Add(burstTime);
                 }
 
                 // Each record adds 8 values. The rows are stored in reverse, so the last record
