@@ -44,7 +44,7 @@ namespace QuaveNo
 
         public PMMFrame()
         {
-            Header = new byte[4];
+            Header = new byte[Header_HeaderCount];
         }
 
         /// <summary>
@@ -53,12 +53,12 @@ namespace QuaveNo
         /// </summary>
         public HeaderStatus AddHeaderByte(byte headerByte)
         {
-            if (m_numberOfHeaderBytes < 2)
+            if (m_numberOfHeaderBytes < Header_NormalHeaderCount)
             {
                 Header[m_numberOfHeaderBytes] = headerByte;
                 m_numberOfHeaderBytes++;
 
-                if (m_numberOfHeaderBytes >= 2)
+                if (m_numberOfHeaderBytes >= Header_NormalHeaderCount)
                 {
                     ushort type = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, 0, 2), 0);
 
@@ -76,7 +76,7 @@ namespace QuaveNo
                     Header[m_numberOfHeaderBytes] = headerByte;
                     m_numberOfHeaderBytes++;
 
-                    if (m_numberOfHeaderBytes >= 4)
+                    if (m_numberOfHeaderBytes >= Header_HeaderCount)
                     {
                         SetupFrameData();
                         return HeaderStatus.Complete;
@@ -121,7 +121,7 @@ namespace QuaveNo
             {
                 // The length field counts two bytes more than the payload size. Example: field 60
                 // gives 58 data bytes; a result below 2 gives 0 and an empty frame.
-                int frameLength = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, 2, 2), 0) - 2;
+                int frameLength = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, Header_NormalHeaderCount, Header_ExtendedHeaderCount), 0) - 2;
                 DataLength = frameLength >= Header_NormalHeaderCount ? frameLength : 0;
             }
             else if (DataTypeMapping.EEpromDataFrame == frameType)
@@ -139,8 +139,8 @@ namespace QuaveNo
                 Data = new byte[DataLength];
                 // The type bytes are copied into the payload so later parsing can read the type
                 // from Data[0..1].
-                Data[NumberOfReceivedBytes++] = Header[0];
-                Data[NumberOfReceivedBytes++] = Header[1];
+                Data[NumberOfReceivedBytes++] = Header[Header_HiByte];
+                Data[NumberOfReceivedBytes++] = Header[Header_LowByte];
 
 
                 m_status = Status.HeaderComplete;
