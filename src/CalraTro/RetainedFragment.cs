@@ -419,9 +419,9 @@ namespace CalraTro
 			// MyUpdateFunction.
 			UInt16 type = BitConverter.ToUInt16(ConverterTools.RevertBytes(frame.Data, index, 2), 0);
 			int serialNumberIndex = index + 12;
-			int tupFlagIndex = index + 34;
-			int tenableIndex = index + 36;
-			int tpreamable = index + 38;
+			int userFlagsIndex = index + 34;
+			int timePowerOffIndex = index + 36;
+			int timeLightOffIndex = index + 38;
 			int lcdContrastIndex = index + 40;
 			int fwVersionIndex = index + 48;
 			int fwIndexIndex = index + 49;
@@ -443,13 +443,13 @@ namespace CalraTro
 			double capacityA = (capacityAct & 0xFFFFFFFFL) / (1000.0);
 
 			// Multi-byte settings are big-endian: the high byte comes first.
-			int tmpBits = ((frame.Data[tupFlagIndex] << 8) | frame.Data[tupFlagIndex + 1]);
-			mUserParameter.SetEnableBacklight(ConverterTools.getBit(tmpBits, 0) == 1);
-			mUserParameter.SetEnableInterlock(ConverterTools.getBit(tmpBits, 1) == 1);
-			mUserParameter.SetAutoActivate(ConverterTools.getBit(tmpBits, 2) == 1);
-			mUserParameter.SetEnableLight(ConverterTools.getBit(tmpBits, 3) == 1);
-			mUserParameter.SetTimePowerOff((frame.Data[tenableIndex] << 8) | frame.Data[tenableIndex + 1]);
-			mUserParameter.SetTimeLightOff((frame.Data[tpreamable] << 8) | frame.Data[tpreamable + 1]);
+			int userFlags = ((frame.Data[userFlagsIndex] << 8) | frame.Data[userFlagsIndex + 1]);
+			mUserParameter.SetEnableBacklight(ConverterTools.getBit(userFlags, 0) == 1);
+			mUserParameter.SetEnableInterlock(ConverterTools.getBit(userFlags, 1) == 1);
+			mUserParameter.SetAutoActivate(ConverterTools.getBit(userFlags, 2) == 1);
+			mUserParameter.SetEnableLight(ConverterTools.getBit(userFlags, 3) == 1);
+			mUserParameter.SetTimePowerOff((frame.Data[timePowerOffIndex] << 8) | frame.Data[timePowerOffIndex + 1]);
+			mUserParameter.SetTimeLightOff((frame.Data[timeLightOffIndex] << 8) | frame.Data[timeLightOffIndex + 1]);
 			mUserParameter.SetLCDContrast((frame.Data[lcdContrastIndex] << 8) | frame.Data[lcdContrastIndex + 1]);
 
 			//FirmwareRelease:
@@ -810,7 +810,7 @@ namespace CalraTro
             /// Holds devices found in the current discovery so repeated ActionFound broadcasts for
             /// one device are handled only once; it is cleared when discovery starts.
             /// </summary>
-            List<BluetoothDevice> tmpBtChecker = new List<BluetoothDevice>();
+            List<BluetoothDevice> foundDevices = new List<BluetoothDevice>();
 
             /**
              * This method is called, if a notification is received
@@ -826,14 +826,14 @@ namespace CalraTro
 
 					if (action.Equals(BluetoothAdapter.ActionDiscoveryStarted))
 					{
-						tmpBtChecker.Clear();
+						foundDevices.Clear();
 					}
 					else if (action.Equals(BluetoothDevice.ActionFound))
 					{
 						var device = intent.GetParcelableExtra(BluetoothDevice.ExtraDevice) as BluetoothDevice;
-						if (!tmpBtChecker.Contains(device))
+						if (!foundDevices.Contains(device))
 						{
-							tmpBtChecker.Add(device);
+							foundDevices.Add(device);
 
 							PrimesBlueToothDevice primesDevice = new PrimesBlueToothDevice(device);
 
