@@ -169,14 +169,14 @@ namespace CalraTro
         /// </summary>
         private void DrawScale(Canvas canvas)
         {
-            var lineStart = mEndCenterY + ((float)(0.875) * mInnerRadius);
+            var lineStart = mEndCenterY + (0.875f * mInnerRadius);
             var lineEnd = (mStartCenterY + mInnerRadius);
-            var stageWidthStart = mStageCenterX + ((float)(.75) * mFirstOuterRadius);
-            var stageWidthEnd = mStageCenterX + mFirstOuterRadius + (((float)(0.25)) * mFirstOuterRadius);
-            var offset = mMax - mMin;
+            var stageWidthStart = mStageCenterX + (0.75f * mFirstOuterRadius);
+            var stageWidthEnd = mStageCenterX + mFirstOuterRadius + (0.25f * mFirstOuterRadius);
+            var range = mMax - mMin;
 
-            var loopValueStart = 30;
-            var loopStartVal = 30;
+            var majorValue = 30;
+            var minorValue = 30;
             var textOffset = (mTextPaint.TextSize * (.4f));
             var subLoopsEndCounter = 3;
             var subLoopsLineParts = subLoopsEndCounter - 1;
@@ -187,23 +187,23 @@ namespace CalraTro
                 if (i % 3 == 0)
                 {
                     // Measured from mMin, as the fill line is.
-                    var distance = loopValueStart - mMin;
-                    var ratio = distance / offset;
-                    var radius = lineStart + (((lineEnd - lineStart) * ratio));
-                    canvas.DrawLine(stageWidthStart, radius, stageWidthStart + 8, radius, mTickPaint);
-                    canvas.DrawText(loopValueStart.ToString(), stageWidthEnd, radius + textOffset, mTextPaint);
+                    var distance = majorValue - mMin;
+                    var ratio = distance / range;
+                    var tickY = lineStart + (((lineEnd - lineStart) * ratio));
+                    canvas.DrawLine(stageWidthStart, tickY, stageWidthStart + 8, tickY, mTickPaint);
+                    canvas.DrawText(majorValue.ToString(), stageWidthEnd, tickY + textOffset, mTextPaint);
                     // Next minor tick starts 10 above this major; e.g. after 30 the minors are 40
                     // and 50 before major 60.
-                    loopStartVal = loopValueStart + 10;
-                    loopValueStart += 30;
+                    minorValue = majorValue + 10;
+                    majorValue += 30;
                 }
                 else
                 {
-                    var distance = loopStartVal - mMin;
-                    var ratio = distance / offset;
-                    var radius = lineStart + (((lineEnd - lineStart) * ratio));
-                    canvas.DrawLine(stageWidthStart, radius, stageWidthStart + 4, radius, mTickPaint);
-                    loopStartVal += 10;
+                    var distance = minorValue - mMin;
+                    var ratio = distance / range;
+                    var tickY = lineStart + (((lineEnd - lineStart) * ratio));
+                    canvas.DrawLine(stageWidthStart, tickY, stageWidthStart + 4, tickY, mTickPaint);
+                    minorValue += 10;
                 }
             }
         }
@@ -212,16 +212,16 @@ namespace CalraTro
         {
             // Fill starts at the same bulb point as the scale so that a value of mMin sits on the
             // scale's zero position.
-            var lineStart = mEndCenterY + ((float)(0.875) * mInnerRadius);
+            var lineStart = mEndCenterY + (0.875f * mInnerRadius);
             var lineEndFixed = (mStartCenterY + mInnerRadius);
             var value = Math.Min(mValue, mMax);
-            var offset = mMax - mMin;
+            var range = mMax - mMin;
             var distance = value - mMin;
-            var ratio = distance / offset;
+            var ratio = distance / range;
             // ratio 0 keeps the line at lineStart; ratio 1 reaches the top of the tube at
             // lineEndFixed.
             var lineEnd = lineStart + ((lineEndFixed - lineStart) * ratio);
-            canvas.DrawLine(mStageCenterX, mEndCenterY + ((float)(0.875) * (mInnerRadius)), mStageCenterX, lineEnd, mOuterLinePaint);
+            canvas.DrawLine(mStageCenterX, mEndCenterY + (0.875f * mInnerRadius), mStageCenterX, lineEnd, mOuterLinePaint);
         }
 
 
@@ -258,10 +258,10 @@ namespace CalraTro
 
         private void DrawFirstOuterLine(Canvas canvas)
         {
-            float mLineStart = mEndCenterY - (float)(.875 * mFirstOuterRadius);
-            float mLineEnd = (mStartCenterY) + (float)(.875 * mOuterRadius);
-            canvas.DrawLine(mStageCenterX, mLineStart
-                            , mStageCenterX, mLineEnd, mFirstOuterLinePaint);
+            float lineStart = mEndCenterY - (float)(.875 * mFirstOuterRadius);
+            float lineEnd = (mStartCenterY) + (float)(.875 * mOuterRadius);
+            canvas.DrawLine(mStageCenterX, lineStart
+                            , mStageCenterX, lineEnd, mFirstOuterLinePaint);
         }
 
         public override ViewStates Visibility
@@ -276,15 +276,13 @@ namespace CalraTro
         private void DrawFirstOuterCornerArc(Canvas canvas)
         {
             var yMovement = (0.87 * (mFirstOuterRadius));
-            float height = mFirstOuterRadius;
-            // Local shadows the field; lifts the arc by 0.87 of the outer radius so it caps the
-            // top of the tube.
-            float mStartCenterY = this.mStartCenterY - (float)yMovement;
+            // Lifts the arc by 0.87 of the outer radius so it caps the top of the tube.
+            float startCenterY = mStartCenterY - (float)yMovement;
 
             RectF lastOuterCornerArc = new RectF((mStageCenterX - (mFirstOuterRadius / 2f)) + xOffset + (0.5f),
-                                                 mStartCenterY + mFirstOuterRadius,
+                                                 startCenterY + mFirstOuterRadius,
                                                  ((mStageCenterX + (mFirstOuterRadius / 2f)) - xOffset),
-                                                 mStartCenterY + (2 * height) + yOffset);
+                                                 startCenterY + (2 * mFirstOuterRadius) + yOffset);
             // Starting at -180 and sweeping 180 degrees draws the upper half of the oval, giving
             // the rounded top.
             canvas.DrawArc(lastOuterCornerArc, -180, 180, false, mFirstOuterArcPaint);
