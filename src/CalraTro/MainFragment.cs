@@ -170,8 +170,7 @@ namespace CalraTro
 				if (GetMainActivity().GetConnection() != null && GetMainActivity().GetConnection().GetConnectedDevice() != null)
 				{
 					var sendData = new byte[3];
-					sendData[0] = 86;
-					sendData[1] = 120;
+					Array.Copy(ConverterTools.RevertBytes(BitConverter.GetBytes(DataTypeMapping.CommandFrame)), 0, sendData, 0, 2);
 					byte option = 0;
 					// The third byte carries option flags, with only bit 4 set.
 					option = ConverterTools.setBit(option, 4);
@@ -233,15 +232,15 @@ namespace CalraTro
 		{
 			if (measurement != null)
 			{
-				double peakPower = measurement.Values[DataTypeMapping.MeasuredPowerIndex];
+				double power = measurement.Values[DataTypeMapping.MeasuredPowerIndex];
 				string value;
-				if (peakPower < 100)
+				if (power < 100)
 				{
-					value = m_formaterPower.Format(peakPower) + " " + DataTypeMapping.Variables[DataTypeMapping.MeasuredPowerIndex].Unit;
+					value = m_formaterPower.Format(power) + " " + DataTypeMapping.Variables[DataTypeMapping.MeasuredPowerIndex].Unit;
 				}
 				else
 				{
-					value = m_formater.Format(peakPower) + " " + DataTypeMapping.Variables[DataTypeMapping.MeasuredPowerIndex].Unit;
+					value = m_formater.Format(power) + " " + DataTypeMapping.Variables[DataTypeMapping.MeasuredPowerIndex].Unit;
 				}
 
 				// Result fields use the integer format, so fractions are rounded away.
