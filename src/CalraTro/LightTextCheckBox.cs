@@ -44,14 +44,14 @@ namespace CalraTro
             {
                 // From API 17 adds 6 dp, rounded to pixels, e.g. density 2 gives 12 px more; older
                 // versions use the base padding.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 17 /* Android.OS.Build.VERSION_CODES.JELLY_BEAN_MR1 */)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.JellyBeanMr1)
                 {
-                    int right = base.CompoundPaddingLeft;
+                    int left = base.CompoundPaddingLeft;
 
                     float density = Resources.DisplayMetrics.Density;
 
-                    right = right + (int)(6 * density + 0.5f);
-                    return right;
+                    left = left + (int)(6 * density + 0.5f);
+                    return left;
                 }
                 else
                 {

@@ -308,7 +308,7 @@ namespace CalraTro
 			SetupViewPager(3);
 
 			//Ensure the app has access to fine location, required to see Bluetooth radios nearby
-			if ((int) Build.VERSION.SdkInt >= 23 && CheckSelfPermission(Android.Manifest.Permission.AccessFineLocation) != Permission.Granted)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M && CheckSelfPermission(Android.Manifest.Permission.AccessFineLocation) != Permission.Granted)
 			{
 				RequestPermissions(new[]
 								   {
@@ -417,12 +417,12 @@ namespace CalraTro
 			    // under the same condition, so the two calls stay paired.
 			    if (dataFragment.GetConnection() != null)
 			    {
-				    var intent = new IntentFilter(BluetoothAdapter.ActionDiscoveryStarted);
-					intent.AddAction(BluetoothDevice.ActionFound);
-					intent.AddAction(BluetoothAdapter.ActionDiscoveryFinished);
-					intent.AddAction(BluetoothDevice.ActionAclDisconnected);
+				    var filter = new IntentFilter(BluetoothAdapter.ActionDiscoveryStarted);
+					filter.AddAction(BluetoothDevice.ActionFound);
+					filter.AddAction(BluetoothAdapter.ActionDiscoveryFinished);
+					filter.AddAction(BluetoothDevice.ActionAclDisconnected);
 
-				    RegisterReceiver(dataFragment.GetReceiver(), intent);
+				    RegisterReceiver(dataFragment.GetReceiver(), filter);
 			    }
 			}
 

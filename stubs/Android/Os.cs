@@ -25,6 +25,8 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        JellyBeanMr1 = 17,
+        M = 23,
         P = 28
     }
 
