@@ -93,7 +93,7 @@ namespace CalraTro
                 builder.SetIconAttribute(Android.Resource.Attribute.AlertDialogIcon);
                 // Confirming always disconnects the current device first, then connects the tapped
                 // one only if it differs, so tapping the connected device just disconnects it.
-                builder.SetPositiveButton(Android.Resource.String.Yes, (EventHandler<DialogClickEventArgs>)((senderAlert, args) =>
+                builder.SetPositiveButton(Android.Resource.String.Yes, (senderAlert, args) =>
                 {
                     //disconnect
                     if (selectedDevice != null)
@@ -113,10 +113,10 @@ namespace CalraTro
                         GetMainActivity().GetConnection().Connect(listItem.Device);
                         GetMainActivity().UpdateConnection(false, 2);
                     }
-                }));
-                builder.SetNegativeButton("Cancel", (EventHandler<DialogClickEventArgs>)((senderAlert, args) =>
+                });
+                builder.SetNegativeButton("Cancel", (senderAlert, args) =>
                 {
-                }));
+                });
                 builder.Create().Show();
             }
         }

@@ -29,8 +29,8 @@ namespace CalraTro
             if (context.Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape)
             {
                 var padding = 6f;
-                float widthDp = padding / context.Resources.DisplayMetrics.WidthPixels;
-                return 0.5f - widthDp;
+                float paddingFraction = padding / context.Resources.DisplayMetrics.WidthPixels;
+                return 0.5f - paddingFraction;
             }else{
                 return 1.0f;
             }

@@ -95,7 +95,7 @@ namespace CalraTro
 				holder.cb = (CheckBox)convertView.FindViewById(Resource.Id.included);
 				holder.cb.Click += (sender, e) =>
 				{
-					CheckBox cb = (CheckBox)(sender as View);
+					CheckBox cb = (CheckBox)sender;
 					var model = cb.Tag as SetPointModel;
 					model.IsEnabled = cb.Checked ? 1 : 0;
 
@@ -105,8 +105,7 @@ namespace CalraTro
 			}
 			else
 			{
-				// Convert time view recycle is used otherwise
-				//create
+				// A recycled view brings its holder in its tag.
 				holder = convertView.Tag as ViewHolder;
 			}
 
@@ -120,7 +119,7 @@ namespace CalraTro
 			// not the one the view was created for.
 			holder.cb.Tag = setPointModel;
 			holder.model = setPointModel;
-			holder.cb.Checked = setPointModel.IsEnabled == 1 ? true : false;
+			holder.cb.Checked = setPointModel.IsEnabled == 1;
 
 			if (setPointModel.IsSelected)
 			{

@@ -155,8 +155,7 @@ namespace QuaveNo
 
             IsInitialized = false;
 
-            ThreadStart threadstart = new ThreadStart(Run);
-            m_connectionThread = new Thread(threadstart);
+            m_connectionThread = new Thread(Run);
             m_connectionThread.IsBackground = true;
             m_connectionThread.Start();
         }
