@@ -224,11 +224,11 @@ namespace CalraTro
             };
 
             // The progress dialog is built once per view and reused for every connect.
-            AlertDialog.Builder mBuilder = new AlertDialog.Builder(GetMainActivity());
-            mBuilder.SetCancelable(false);
-            View mView = inflater.Inflate(Resource.Layout.layout_progress_dialog, container, false);
-            mBuilder.SetView(mView);
-            mProgressDlg = mBuilder.Create();
+            AlertDialog.Builder progressBuilder = new AlertDialog.Builder(GetMainActivity());
+            progressBuilder.SetCancelable(false);
+            View progressView = inflater.Inflate(Resource.Layout.layout_progress_dialog, container, false);
+            progressBuilder.SetView(progressView);
+            mProgressDlg = progressBuilder.Create();
 
             // Fills the list and settings right away so a device connected before this view
             // existed shows at once.

@@ -25,8 +25,8 @@ namespace QuaveNo
 
 
         /// <summary>
-        /// Reads the live-measurement index layout; on history rows the same indexes point into the
-        /// 8-value row layout instead.
+        /// Reads the live-measurement index layout; history rows are copied into that layout when
+        /// they are read.
         /// </summary>
         public double Power
         {
