@@ -252,8 +252,6 @@ namespace QuaveNo
 
                     power = power / 1000.0;
                     corrBurstTime = corrBurstTime / 1000.0;
-                    storedBurstTime = storedBurstTime / 1000.0;
-                    storedEnergy = storedEnergy / 1000.0;
 
 
                     double energy = (power * corrBurstTime) / 1000.0;
