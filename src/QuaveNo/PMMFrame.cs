@@ -60,7 +60,7 @@ namespace QuaveNo
 
                 if (m_numberOfHeaderBytes >= Header_NormalHeaderCount)
                 {
-                    ushort type = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, 0, 2), 0);
+                    ushort type = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, Header_HiByte, Header_NormalHeaderCount), 0);
 
                     if (DataTypeMapping.MeasurementFrame121 != type)
                     {
@@ -71,7 +71,7 @@ namespace QuaveNo
             }
             else
             { 
-                if (DataTypeMapping.MeasurementFrame121 == BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, 0, 2), 0))
+                if (DataTypeMapping.MeasurementFrame121 == BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, Header_HiByte, Header_NormalHeaderCount), 0))
                 {
                     Header[m_numberOfHeaderBytes] = headerByte;
                     m_numberOfHeaderBytes++;
@@ -111,7 +111,7 @@ namespace QuaveNo
         /// </summary>
         protected void SetupFrameData()
         {
-            ushort frameType = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, 0, 2), 0);
+            ushort frameType = BitConverter.ToUInt16(ConverterTools.RevertBytes(Header, Header_HiByte, Header_NormalHeaderCount), 0);
 
             if (DataTypeMapping.MeasurementFrame == frameType)
             {
